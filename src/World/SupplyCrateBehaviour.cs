@@ -154,7 +154,7 @@ namespace GallaTro.World
         public override HasToStop HitSurface(HitInfo hit, GameObject projectile)
         {
             if (IsBroken || projectile == null)
-                return HasToStop.DoesNotStop;
+                return HasToStop.DoesNotHaveToStop;
 
             // Unique per projectile so shotguns / explosions / asteroids all count, each only once
             int projId = projectile.GetInstanceID();
