@@ -115,9 +115,9 @@ namespace GallaTro.World
 
         public void CompleteVisual()
         {
-            // The guard makes repeated calls do nothing; only the first plays the burst and
-            // destroys the shrine.
-            if (Completed) return;
+            // No early return on Completed: on the host EvaluateZone sets it before the activation
+            // RPC calls this, and the manager drops the shrine from its dictionary first, so this
+            // runs once.
             Completed = true;
             ProceduralAudio.Play(ProceduralAudio.ShrineComplete, 0.9f);
             VisualBurstEffects.SpawnShockwave(transform.position, _meta.Color, 0.6f, 5.5f, 0.45f);

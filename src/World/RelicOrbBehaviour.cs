@@ -82,8 +82,8 @@ namespace GallaTro.World
 
         public void MarkClaimedVisual()
         {
-            // Repeat calls are ignored; only the first plays the burst and destroys the orb.
-            if (Claimed) return;
+            // No early return on Claimed: on the host Update sets it before the claim RPC calls
+            // this, and the manager drops the orb from its dictionary first, so this runs once.
             Claimed = true;
             VisualBurstEffects.SpawnShockwave(transform.position, _meta.Color, PriorityWindow, 2.8f, 0.3f);
             VisualBurstEffects.SpawnShards(transform.position, _meta.Color, 10, 6.5f);
