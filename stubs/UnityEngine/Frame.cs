@@ -74,8 +74,8 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
-                foreach (Component c in go.components.ToArray().Reverse()) DestroyNow(c);
-                go.destroyed = true;
+                foreach (Component c in go.components.ToArray().Reverse()) if (!(c is Transform)) DestroyNow(c);
+                go.destroyed = go.transform.destroyed = true;
                 go.transform.parentField?.children.Remove(go.transform);
                 Objects.Remove(go);
             }
