@@ -4,8 +4,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using BepInEx;
-using GallaTro;
 using GallaTro.World;
 using UnboundLib.GameModes;
 using UnityEngine;
@@ -17,25 +15,13 @@ static class Program
 
     static int Main()
     {
-        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "gallatro-example-" + Guid.NewGuid().ToString("N"));
         UnityEngine.Random.InitState(7);
 
-        var cam = new GameObject("MainCamera");
-        cam.transform.position = new Vector3(0f, 0f, -10f);
-        cam.AddComponent<MainCam>().cam = cam.AddComponent<Camera>();
-        MainCam.instance.cam.orthographicSize = 18f;
-        var floor = new GameObject("Floor");
-        floor.transform.position = new Vector3(0f, -8f, 0f);
-        floor.AddComponent<BoxCollider2D>().size = new Vector2(60f, 2f);
-        new GameObject("PlayerManager").AddComponent<PlayerManager>();
-        new GameObject("GameManager").AddComponent<GameManager>().battleOngoing = true;
-        Player p1 = AddPlayer(0, 0, new Vector2(-6f, -6.5f));
-        Player p2 = AddPlayer(1, 1, new Vector2(6f, -6.5f));
+        HostArena.Build();
+        Player p1 = HostArena.AddPlayer(0, 0, new Vector2(-6f, -6.5f));
+        Player p2 = HostArena.AddPlayer(1, 1, new Vector2(6f, -6.5f));
 
-        var loader = new GameObject("BepInEx_Manager");
-        UnityEngine.Object.DontDestroyOnLoad(loader);
-        loader.AddComponent<GallaTroPlugin>();
-        Step();
+        HostArena.LoadPlugin(Path.Combine(Path.GetTempPath(), "gallatro-example-" + Guid.NewGuid().ToString("N")));
         new GameObject("GM_Test").AddComponent<GM_Test>();
 
         // F7: a crate lands; player 1 shoots it until it shatters, then stays by the orb.
@@ -45,7 +31,7 @@ static class Program
         Vector3 cratePos = crate.transform.position;
         while (crate != null)
         {
-            var bullet = Fire(p1);
+            var bullet = HostArena.Fire(p1);
             bullet.Hit(new HitInfo { collider = crate.GetComponent<BoxCollider2D>(), point = cratePos, normal = Vector2.up });
             UnityEngine.Object.Destroy(bullet.gameObject);
             Step();
@@ -59,7 +45,7 @@ static class Program
         }
 
         // Player 1 fires at player 2, blocks and lands once.
-        var shot = Fire(p1);
+        var shot = HostArena.Fire(p1);
         shot.Hit(new HitInfo { collider = p2.GetComponent<Collider2D>(), point = p2.transform.position, normal = Vector2.left });
         UnityEngine.Object.Destroy(shot.gameObject);
         p1.data.block.RPCA_DoBlock(true);
@@ -90,42 +76,5 @@ static class Program
         string toast = texts.First(t => t.name == "Title").text + " | " + texts.First(t => t.name == "Sub").text;
         if (toast != _lastToast) Console.WriteLine("Toast: " + toast);
         _lastToast = toast;
-    }
-
-    static ProjectileHit Fire(Player p)
-    {
-        var bullet = new GameObject("Bullet");
-        bullet.transform.position = p.transform.position;
-        var hit = bullet.AddComponent<ProjectileHit>();
-        bullet.AddComponent<MoveTransform>();
-        p.data.weaponHandler.gun.BulletInit(bullet);
-        return hit;
-    }
-
-    static Player AddPlayer(int id, int team, Vector2 pos)
-    {
-        var go = new GameObject("Player" + id);
-        go.transform.position = pos;
-        go.AddComponent<CircleCollider2D>();
-        var p = go.AddComponent<Player>();
-        p.playerID = id;
-        p.teamID = team;
-        var d = p.data = go.AddComponent<CharacterData>();
-        d.player = p;
-        d.healthHandler = go.AddComponent<HealthHandler>();
-        d.playerVel = go.AddComponent<PlayerVelocity>();
-        d.stats = go.AddComponent<CharacterStatModifiers>();
-        d.block = go.AddComponent<Block>();
-        d.stunHandler = go.AddComponent<StunHandler>();
-        go.AddComponent<Gravity>();
-        var gunGo = new GameObject("Gun");
-        gunGo.transform.SetParent(go.transform, false);
-        var gun = gunGo.AddComponent<Gun>();
-        gun.player = p;
-        gunGo.AddComponent<GunAmmo>();
-        d.weaponHandler = go.AddComponent<WeaponHandler>();
-        d.weaponHandler.gun = gun;
-        PlayerManager.instance.players.Add(p);
-        return p;
     }
 }
