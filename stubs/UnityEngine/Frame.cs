@@ -20,9 +20,9 @@ namespace UnityEngine
         public static void Step(float dt = 1f / 60f)
         {
             frameCount++;
-            Time.deltaTime = dt;
+            Time.deltaTime = dt * Time.timeScale;
             Time.unscaledDeltaTime = dt;
-            Time.time += dt;
+            Time.time += Time.deltaTime;
             Time.realtimeSinceStartup += dt;
             Input.BeginFrame();
 
@@ -115,6 +115,8 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float time { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
+        /// <summary>Host-side: the game slows or stops its clock; unscaled time runs on.</summary>
+        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Debug
