@@ -646,14 +646,18 @@ namespace GallaTro.Relics
                 aimDir = ((Vector2)_player.data.aimDirection).normalized;
 
             Vector2 targetPos = (Vector2)transform.position + aimDir * 5.8f;
-            // Stops the core early at solid level geometry; players, triggers and objects named
-            // with the SV_ prefix do not block it.
-            var hit = Physics2D.Raycast(transform.position, aimDir, 5.8f);
-            if (hit.collider != null && !hit.collider.isTrigger && hit.collider.GetComponentInParent<Player>() == null && !hit.collider.gameObject.name.StartsWith("SV_"))
+            // Stops the core early at the first solid level geometry along the ray; players (the
+            // owner's own collider included), triggers and objects named with the SV_ prefix do
+            // not block it.
+            foreach (var hit in Physics2D.RaycastAll(transform.position, aimDir, 5.8f))
             {
-                // Pulls the core 0.9 back from the wall; for example a wall hit at 4.0 places it
-                // 3.1 units along the aim.
-                targetPos = hit.point - aimDir * 0.9f;
+                if (hit.collider != null && !hit.collider.isTrigger && hit.collider.GetComponentInParent<Player>() == null && !hit.collider.gameObject.name.StartsWith("SV_"))
+                {
+                    // Pulls the core 0.9 back from the wall; for example a wall hit at 4.0 places
+                    // it 3.1 units along the aim.
+                    targetPos = hit.point - aimDir * 0.9f;
+                    break;
+                }
             }
 
             var go = new GameObject("SV_Singularity");
