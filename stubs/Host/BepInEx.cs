@@ -81,7 +81,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-        public T DefaultValue { get; internal set; }
         public T Value
         {
             get => _value;
@@ -116,7 +115,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { file = this, Section = section, Key = key, Description = description, DefaultValue = defaultValue };
+            var entry = new ConfigEntry<T> { file = this, Section = section, Key = key, Description = description };
             T value = defaultValue;
             if (_fromFile.TryGetValue((section, key), out string text))
             {

@@ -205,9 +205,8 @@ public class MainCam : MonoBehaviour
 public class GamefeelManager : MonoBehaviour
 {
     public static GamefeelManager instance;
-    public static Vector2 lastShake;
     private void Awake() { instance = this; }
-    public static void GameFeel(Vector2 direction) { lastShake = direction; }
+    public static void GameFeel(Vector2 direction) { }
 }
 
 public class HitInfo
@@ -253,8 +252,7 @@ public class MoveTransform : MonoBehaviour
 public class RayCastTrail : MonoBehaviour
 {
     public int teamID;
-    public int moves;
-    public void MoveRay() { moves++; }
+    public void MoveRay() { }
 }
 
 public class SpawnedAttack : MonoBehaviour

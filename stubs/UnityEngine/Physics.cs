@@ -12,15 +12,14 @@ namespace UnityEngine
     public class Collider2D : Behaviour
     {
         public bool isTrigger;
-        public Vector2 offset;
-        internal Vector2 Center => transform.TransformPoint(offset);
+        internal Vector2 Center => transform.position;
         internal virtual bool Raycast(Vector2 o, Vector2 d, out float dist, out Vector2 normal) { dist = 0f; normal = default; return false; }
         internal virtual bool OverlapsBox(Vector2 center, Vector2 half) => false;
     }
 
     public class BoxCollider2D : Collider2D
     {
-        public Vector2 size = Vector2.one;
+        public Vector2 size = new Vector2(1f, 1f);
 
         internal Vector2 Half
         {
@@ -134,7 +133,6 @@ namespace UnityEngine
     {
         public float orthographicSize = 5f;
         public float aspect = 16f / 9f;
-        public bool orthographic = true;
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault();
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
         }
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -75,7 +74,6 @@ namespace UnityEngine
             set => Array.Resize(ref _positions, Math.Max(0, value));
         }
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public sealed class AudioClip : Object
