@@ -102,10 +102,14 @@ namespace GallaTro.Core
                         continue;
                     }
 
-                    // A 1.4-unit box raised 0.25 checks for room at the spot. Triggers and player
-                    // colliders do not count as blocking.
-                    Collider2D blockingCollider = Physics2D.OverlapBox(candidate + new Vector2(0f, 0.25f), new Vector2(1.4f, 1.4f), 0f);
-                    if (blockingCollider != null && !blockingCollider.isTrigger && blockingCollider.GetComponentInParent<Player>() == null)
+                    // A 1.4-unit box raised 0.25 checks for room at the spot: any collider in it
+                    // blocks, except triggers and player colliders.
+                    bool blocked = false;
+                    foreach (Collider2D blockingCollider in Physics2D.OverlapBoxAll(candidate + new Vector2(0f, 0.25f), new Vector2(1.4f, 1.4f), 0f))
+                    {
+                        if (blockingCollider != null && !blockingCollider.isTrigger && blockingCollider.GetComponentInParent<Player>() == null) blocked = true;
+                    }
+                    if (blocked)
                     {
                         continue;
                     }
@@ -181,17 +185,21 @@ namespace GallaTro.Core
                 return true;
             }
 
-            // Up to 16 random points are tried, and the first whose 1.8-unit box is empty or holds
-            // only a trigger is taken.
+            // Up to 16 random points are tried, within 70% of the search band around the view
+            // centre, and the first whose 1.8-unit box is empty or holds only triggers is taken.
             for (int fallbackAttempt = 0; fallbackAttempt < 16; fallbackAttempt++)
             {
                 Vector2 fallback = new Vector2(
-                    Random.Range(left * 0.7f, right * 0.7f),
+                    Random.Range(center.x + (left - center.x) * 0.7f, center.x + (right - center.x) * 0.7f),
                     Random.Range(center.y - (halfHeight * 0.25f), center.y + (halfHeight * 0.35f))
                 );
 
-                Collider2D candidateCollider = Physics2D.OverlapBox(fallback, new Vector2(1.8f, 1.8f), 0f);
-                if (candidateCollider == null || candidateCollider.isTrigger)
+                bool open = true;
+                foreach (Collider2D candidateCollider in Physics2D.OverlapBoxAll(fallback, new Vector2(1.8f, 1.8f), 0f))
+                {
+                    if (candidateCollider != null && !candidateCollider.isTrigger) open = false;
+                }
+                if (open)
                 {
                     landingPos = fallback;
                     return true;

@@ -120,8 +120,8 @@ namespace UnityEngine
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity)
             => RaycastAll(origin, direction, distance).FirstOrDefault();
 
-        public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle)
-            => Colliders().FirstOrDefault(c => c.OverlapsBox(point, new Vector2(Math.Abs(size.x), Math.Abs(size.y)) * 0.5f));
+        public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle)
+            => Colliders().Where(c => c.OverlapsBox(point, new Vector2(Math.Abs(size.x), Math.Abs(size.y)) * 0.5f)).ToArray();
     }
 
     public static class LayerMask

@@ -221,6 +221,10 @@ namespace GallaTro.Tests
             var open = Drops().Last().pos;
             Assert.InRange(open.x, -16.2f, 16.2f);
             Assert.InRange(open.y, -4.5f, 6.3f);
+            MainCam.instance.transform.position = new Vector3(100f, 0f, -10f);
+            Key(KeyCode.F7);
+            Assert.InRange(Drops().Last().pos.x, 83.8f, 116.2f);
+            MainCam.instance.transform.position = new Vector3(0f, 0f, -10f);
 
             Wall("Rubble", Vector2.zero, new Vector2(200f, 200f));
             Key(KeyCode.F7);
