@@ -214,9 +214,11 @@ namespace GallaTro.Core
                         GallaTroCatalog.GetShrine(ShrineType.Greed).Color, 2.4f);
 
                     if (CardChoiceVisuals.instance != null) CardChoiceVisuals.instance.Show(playerId, true);
-                    // Waits for each single-card pick to finish before the next, with a short
-                    // real-time pause between them so consecutive picks don't run into each other.
+                    // Waits for each single-card pick to finish and hides the overlay before the
+                    // next, with a short real-time pause between them so consecutive picks don't
+                    // run into each other.
                     yield return CardChoice.instance.DoPick(1, playerId, PickerType.Player);
+                    if (CardChoiceVisuals.instance != null) CardChoiceVisuals.instance.Hide();
                     yield return new WaitForSecondsRealtime(0.18f);
                 }
             }

@@ -185,8 +185,10 @@ public class CardChoiceVisuals : MonoBehaviour
 {
     public static CardChoiceVisuals instance;
     public int shownFor = -1;
+    public bool isShowing;
     private void Awake() { instance = this; }
-    public void Show(int pickerID, bool animateIn = false) { shownFor = pickerID; }
+    public void Show(int pickerID, bool animateIn = false) { shownFor = pickerID; isShowing = true; }
+    public void Hide() { isShowing = false; }
 }
 
 public class GM_Test : MonoBehaviour

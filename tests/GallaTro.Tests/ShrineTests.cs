@@ -181,6 +181,7 @@ namespace GallaTro.Tests
             GameModeManager.TriggerHook(GameModeHooks.HookPickEnd);
             Assert.Equal(new[] { 2 }, CardChoice.instance.picks);
             Assert.Equal(2, CardChoiceVisuals.instance.shownFor);
+            Assert.False(CardChoiceVisuals.instance.isShowing);
             GameModeManager.TriggerHook(GameModeHooks.HookPickEnd);
             Assert.Single(CardChoice.instance.picks);
         }
