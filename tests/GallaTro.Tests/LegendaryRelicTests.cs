@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GallaTro.Tests
 {
-    /// <summary>Relics 24-29: the relic reaches the player through a claimed orb, the host plays the game.</summary>
+    /// <summary>Quantum Swapper, Ricochet Frenzy and the four legendary relics: the relic reaches the player through a claimed orb, the host plays the game.</summary>
     public class LegendaryRelicTests : PluginTest
     {
         private static int _orbId = 9000;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace GallaTro.Tests
 {
-    /// <summary>Relics 18-23 and the four game patches, from the claim the host sends.</summary>
+    /// <summary>Overdrive Core to Juggernaut Plate and the four game patches, from the claim the host sends.</summary>
     public class RelicTests : PluginTest
     {
         /// <summary>The host's claim of an orb holding relic for player p.</summary>

@@ -13,7 +13,7 @@ using Xunit;
 namespace GallaTro.Tests
 {
     /// <summary>
-    /// Jobs 12-17: shrines dropped as the host drops them, captured by players standing in the
+    /// Shrines dropped as the host drops them, captured by players standing in the
     /// ring over frames, and the five blessings they grant.
     /// </summary>
     public class ShrineTests : PluginTest
@@ -81,7 +81,7 @@ namespace GallaTro.Tests
             p.data.health = health;
         }
 
-        // ---- Job 12: capture ----
+        // ---- Capture ----
 
         [Fact]
         public void SandboxF9ShrineCapturedByOneTeamActivatesOnceCollapsesAndIsRemoved()
@@ -165,7 +165,7 @@ namespace GallaTro.Tests
             Assert.Equal(1, Activations);
         }
 
-        // ---- Job 13: Greed ----
+        // ---- Greed ----
 
         [Fact]
         public void GreedHealsAndRunsAQueuedBonusPickAtPickEnd()
@@ -230,7 +230,7 @@ namespace GallaTro.Tests
             Assert.Empty(CardChoice.instance.picks);
         }
 
-        // ---- Job 14: Blood ----
+        // ---- Blood ----
 
         [Fact]
         public void BloodCostsHealthBoostsDamageAndLifestealUntilPointEnd()
@@ -262,7 +262,7 @@ namespace GallaTro.Tests
             Assert.Equal(0.40f, p.data.stats.lifeSteal, 4);
         }
 
-        // ---- Job 15: Rebirth ----
+        // ---- Rebirth ----
 
         [Fact]
         public void RebirthHealsThenTurnsALethalHitInto42PercentAndPushesNearEnemies()
@@ -305,7 +305,7 @@ namespace GallaTro.Tests
             Assert.False(Ctrl(p).HasRebirthPhoenix);
         }
 
-        // ---- Job 16: Chaos ----
+        // ---- Chaos ----
 
         [Fact]
         public void ChaosLowersGravityAndAddsBouncesForAllAndBoostsTheActivatorFor9Seconds()
@@ -344,7 +344,7 @@ namespace GallaTro.Tests
             }
         }
 
-        // ---- Job 17: Tempest ----
+        // ---- Tempest ----
 
         [Fact]
         public void TempestStrikesTheNearestEnemyFiveTimesAfterATelegraphSparingTeammates()
