@@ -350,21 +350,21 @@ namespace GallaTro.UI
                     var ctrl = p.GetComponent<PlayerRelicController>();
                     if (ctrl == null) continue;
 
-                    if (!ctrl.TryGetHudSummary(out string name, out string icon, out Color accent, out float ratio))
+                    if (!ctrl.TryGetHudSummary(out string title, out string detail, out Color accent, out float progress))
                         continue;
 
                     var slot = _slots[shown++];
                     slot.Root.SetActive(true);
                     slot.Accent.color = accent;
                     slot.Fill.color = accent;
-                    // The health ratio, clamped to 0..1, moves the fill's right anchor, so the bar
-                    // grows with it across the slot.
-                    slot.Fill.rectTransform.anchorMax = new Vector2(Mathf.Clamp01(ratio), 0f);
-                    // The label joins the player label and relic name; the subtitle shows the icon
-                    // string as text.
-                    slot.Label.text = $"{RoundsCompat.GetPlayerLabel(p)} • {name}";
+                    // The summary's progress, clamped to 0..1, moves the fill's right anchor, so
+                    // the bar grows with it across the slot.
+                    slot.Fill.rectTransform.anchorMax = new Vector2(Mathf.Clamp01(progress), 0f);
+                    // The label joins the player label and the summary's title; the subtitle shows
+                    // its detail.
+                    slot.Label.text = $"{RoundsCompat.GetPlayerLabel(p)} • {title}";
                     slot.Label.color = Color.Lerp(accent, Color.white, 0.35f);
-                    slot.Sub.text = icon;
+                    slot.Sub.text = detail;
                 }
             }
 
