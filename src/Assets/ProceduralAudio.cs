@@ -74,9 +74,9 @@ namespace GallaTro.Assets
                 // Exponential decay: at 0.1 s the gain is e^-1.5, about 0.22.
                 float env = Mathf.Exp(-t * 15f);
                 float f = Mathf.Lerp(145f, 44f, t / (2f * dur));
-                // t * 22050 recovers the sample index, so Hash gives a per-sample value in [0, 1),
-                // remapped to [-1, 1) noise that decays about twice as fast as the thump.
-                float n = (Hash(t * 22050f) * 2f - 1f) * Mathf.Exp(-t * 32f) * 0.45f;
+                // t * SampleRate recovers the sample index, so Hash gives a per-sample value in
+                // [0, 1), remapped to [-1, 1) noise that decays about twice as fast as the thump.
+                float n = (Hash(t * SampleRate) * 2f - 1f) * Mathf.Exp(-t * 32f) * 0.45f;
                 return (Mathf.Sin(2f * Mathf.PI * f * t) * 0.85f + n) * env * 0.85f;
             });
 
@@ -88,7 +88,7 @@ namespace GallaTro.Assets
                 float env = Mathf.Exp(-t * 28f);
                 return (Mathf.Sin(2f * Mathf.PI * 520f * t) * 0.5f +
                         Mathf.Sin(2f * Mathf.PI * 980f * t) * 0.35f +
-                        (Hash(t * 22050f) * 2f - 1f) * 0.20f) * env * 0.65f;
+                        (Hash(t * SampleRate) * 2f - 1f) * 0.20f) * env * 0.65f;
             });
 
             // Break: low drop + noise + glassy ring.
@@ -99,7 +99,7 @@ namespace GallaTro.Assets
                 float env = Mathf.Exp(-t * 9f);
                 float drop = Mathf.Sin(2f * Mathf.PI * Mathf.Lerp(190f, 52f, t / (2f * dur)) * t) * 0.6f;
                 float ring = Mathf.Sin(2f * Mathf.PI * 1180f * t) * Mathf.Exp(-t * 18f) * 0.35f;
-                float noise = (Hash(t * 22050f) * 2f - 1f) * Mathf.Exp(-t * 14f) * 0.5f;
+                float noise = (Hash(t * SampleRate) * 2f - 1f) * Mathf.Exp(-t * 14f) * 0.5f;
                 return (drop + ring + noise) * env * 0.8f;
             });
 
@@ -146,7 +146,7 @@ namespace GallaTro.Assets
                 float env = Env(t, dur, 0.015f, 0.52f);
                 float low = Mathf.Sin(2f * Mathf.PI * 72f * t) * 0.7f;
                 float mid = Mathf.Sin(2f * Mathf.PI * 144f * t) * 0.35f;
-                float crack = (Hash(t * 22050f) * 2f - 1f) * 0.45f;
+                float crack = (Hash(t * SampleRate) * 2f - 1f) * 0.45f;
                 return (low + mid + crack) * env * 0.70f;
             });
 
@@ -183,7 +183,7 @@ namespace GallaTro.Assets
             {
                 float env = Mathf.Exp(-t * 11f);
                 // Noise at full span mixed with a tone falling from 420 to 70 Hz.
-                float crack = (Hash(t * 22050f) * 2f - 1f) * 0.7f;
+                float crack = (Hash(t * SampleRate) * 2f - 1f) * 0.7f;
                 float boom = Mathf.Sin(2f * Mathf.PI * Mathf.Lerp(420f, 70f, t / (2f * dur)) * t) * 0.55f;
                 return (crack + boom) * env * 0.75f;
             });
