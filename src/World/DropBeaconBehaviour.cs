@@ -145,7 +145,7 @@ namespace GallaTro.World
                 float pulse = 0.55f + 0.45f * Mathf.Sin(_elapsed * 14f);
                 if (_beamSr != null)
                 {
-                    float width = Mathf.Lerp(_kind == DropKind.GoldenVault ? TelegraphDuration : 1.2f, 0.24f, t);
+                    float width = Mathf.Lerp(_kind == DropKind.GoldenVault ? 1.85f : 1.2f, 0.24f, t);
                     var s = _beamSr.transform.localScale;
                     _beamSr.transform.localScale = new Vector3(width, s.y, 1);
                     _beamSr.color = new Color(_accentColor.r, _accentColor.g, _accentColor.b,

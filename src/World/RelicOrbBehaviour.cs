@@ -85,7 +85,7 @@ namespace GallaTro.World
             // No early return on Claimed: on the host Update sets it before the claim RPC calls
             // this, and the manager drops the orb from its dictionary first, so this runs once.
             Claimed = true;
-            VisualBurstEffects.SpawnShockwave(transform.position, _meta.Color, PriorityWindow, 2.8f, 0.3f);
+            VisualBurstEffects.SpawnShockwave(transform.position, _meta.Color, 0.35f, 2.8f, 0.3f);
             VisualBurstEffects.SpawnShards(transform.position, _meta.Color, 10, 6.5f);
             Destroy(gameObject);
         }
