@@ -77,7 +77,7 @@ namespace GallaTro.Relics
             reticleObj.transform.SetParent(transform, false);
             // Update overwrites this scale on every telegraph frame, shrinking it from 2.8 to
             // 1.35.
-            reticleObj.transform.localScale = Vector3.one * (2.4f / 1.0f);
+            reticleObj.transform.localScale = Vector3.one * 2.4f;
             _reticleSr = reticleObj.AddComponent<SpriteRenderer>();
             _reticleSr.sprite = ProceduralSprites.Reticle;
             _reticleSr.color = _gold;
@@ -184,7 +184,7 @@ namespace GallaTro.Relics
                 if (_coreBeamSr != null)
                 {
                     _coreBeamSr.transform.localScale = new Vector3(BeamHalfWidth * 0.92f * pulse * fade, 68f, 1f);
-                    _coreBeamSr.color = new Color(1f, 0.97f, 0.85f, 0.95f * fade);
+                    _coreBeamSr.color = new Color(_coreWhite.r, _coreWhite.g, _coreWhite.b, 0.95f * fade);
                 }
 
                 // Cosmetic crackle sparks riding the beam.
