@@ -162,7 +162,7 @@ namespace GallaTro.Relics
             _pulseFlash = 0.22f;
             ProceduralAudio.Play(ProceduralAudio.ReflectDing, 0.78f, Random.Range(0.95f, 1.18f));
             Vector3 sparkAt = hit != null ? (Vector3)hit.point : projectile.transform.position;
-            VisualBurstEffects.SpawnImpactSparks(sparkAt, (Vector2)(sparkAt - transform.position).normalized, _gold, 6);
+            VisualBurstEffects.SpawnImpactSparks(sparkAt, (sparkAt - transform.position).normalized, _gold, 6);
 
             return HasToStop.DoesNotHaveToStop;
         }

@@ -183,7 +183,7 @@ namespace GallaTro.Relics
                     // Force falls linearly from 20 at the centre to 8 at the edge; at 1.55 units,
                     // half of 3.1, it is 14.
                     float force = Mathf.Lerp(20f, 8f, d / BlastRadius);
-                    RoundsCompat.DealDamage(other.data.healthHandler, dir * force, (Vector2)other.transform.position, gameObject, _owner, true, false);
+                    RoundsCompat.DealDamage(other.data.healthHandler, dir * force, other.transform.position, gameObject, _owner, true, false);
                     // A fixed impulse of 13 is added on top, whatever the distance.
                     RoundsCompat.AddPlayerForce(other, dir * 13f, ForceMode2D.Impulse);
                 }

@@ -884,7 +884,7 @@ namespace GallaTro.Relics
                 if (jumps >= maxJumps) break;
                 if (RoundsCompat.IsPlayerAlive(other) && RoundsCompat.GetTeamId(other) != myTeam)
                 {
-                    float dist = Vector2.Distance((Vector2)impactPos, (Vector2)other.transform.position);
+                    float dist = Vector2.Distance(impactPos, other.transform.position);
                     if (dist <= 6.2f)
                     {
                         jumps++;
@@ -948,7 +948,7 @@ namespace GallaTro.Relics
         private void PerformPhaseBlink()
         {
             var phaseCol = GallaTroCatalog.GetRelic(RelicType.PhaseBlink).Color;
-            Vector2 origin = (Vector2)transform.position;
+            Vector2 origin = transform.position;
             Vector2 aimDir = Vector2.right;
             if (_player.data != null && _player.data.aimDirection.sqrMagnitude > 0.01f)
                 aimDir = ((Vector2)_player.data.aimDirection).normalized;
@@ -1293,7 +1293,7 @@ namespace GallaTro.Relics
                 if (_relicMaxCharges > 0)
                 {
                     detail = _relicChargesLeft.ToString() + " / " + _relicMaxCharges.ToString() + " charges";
-                    progress = (float)_relicChargesLeft / (float)_relicMaxCharges;
+                    progress = (float)_relicChargesLeft / _relicMaxCharges;
                 }
                 else if (_activeRelic == RelicType.JuggernautAegis && JuggernautShieldMax > 0f)
                 {
@@ -1388,7 +1388,7 @@ namespace GallaTro.Relics
                 // returned.
                 if (RoundsCompat.IsPlayerAlive(p) && RoundsCompat.GetTeamId(p) != myTeam)
                 {
-                    float d = Vector2.Distance((Vector2)from, (Vector2)p.transform.position);
+                    float d = Vector2.Distance(from, p.transform.position);
                     if (d < bestDist) { bestDist = d; best = p; }
                 }
             }

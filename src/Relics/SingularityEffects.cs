@@ -245,7 +245,7 @@ namespace GallaTro.Relics
                 RoundsCompat.DealDamage(
                     p.data.healthHandler,
                     dir * 10f,
-                    (Vector2)p.transform.position,
+                    p.transform.position,
                     gameObject,
                     _owner,
                     true,
@@ -290,7 +290,7 @@ namespace GallaTro.Relics
                     RoundsCompat.DealDamage(
                         p.data.healthHandler,
                         dir * dmg,
-                        (Vector2)p.transform.position,
+                        p.transform.position,
                         gameObject,
                         _owner,
                         true,
@@ -716,7 +716,7 @@ namespace GallaTro.Relics
                 if (_fireCooldown <= 0f)
                 {
                     _fireCooldown = FireInterval;
-                    FirePlasmaBolt((Vector2)toTarget.normalized);
+                    FirePlasmaBolt(toTarget.normalized);
                 }
             }
             else

@@ -189,7 +189,7 @@ namespace GallaTro.World
 
             // Sparks spawn locally on every machine that sees the hit, before any network step, so
             // feedback is immediate even on clients.
-            VisualBurstEffects.SpawnImpactSparks((Vector3)p, n, projColor, 5);
+            VisualBurstEffects.SpawnImpactSparks(p, n, projColor, 5);
 
             // Only the host or an offline game applies damage; on a client only the player who
             // owns the projectile reports, so one shot is not reported once by every client.
@@ -221,7 +221,7 @@ namespace GallaTro.World
             // Pitch rises as health falls: at full health ratio 1 gives pitch 0.88, at half health
             // 1.18, and at zero 1.48.
             ProceduralAudio.Play(ProceduralAudio.CrateHit, 0.72f, Mathf.Lerp(1.48f, 0.88f, ratio));
-            VisualBurstEffects.SpawnImpactSparks((Vector3)hitPos, Vector2.up, _accentColor, 4);
+            VisualBurstEffects.SpawnImpactSparks(hitPos, Vector2.up, _accentColor, 4);
 
             UpdateHpBar();
         }
