@@ -323,14 +323,14 @@ namespace GallaTro.Assets
                     // slab on each side.
                     if (base_ && fy > -0.66f) col = edge;
                     else if (slab && ax > slabTop - 0.06f) col = edge;
-                    // vert below 0.24 marks a small diamond centred at fy 0.25.
-                    float vert = Mathf.Abs(fx) * 2.1f + Mathf.Abs(fy - 0.25f) * 1.4f;
-                    bool pylL = ax < 0.055f && fy > -0.45f && fy < 0.62f;
+                    // inlayDiamond below 0.24 marks a small diamond centred at fy 0.25.
+                    float inlayDiamond = Mathf.Abs(fx) * 2.1f + Mathf.Abs(fy - 0.25f) * 1.4f;
+                    bool inlayLine = ax < 0.055f && fy > -0.45f && fy < 0.62f;
                     // Two short horizontal bars at fy -0.15 and 0.5, crossing the thin vertical
                     // line from the previous check.
-                    bool pylR = ax < 0.18f && (Mathf.Abs(fy + 0.15f) < 0.035f || Mathf.Abs(fy - 0.5f) < 0.035f);
+                    bool inlayBars = ax < 0.18f && (Mathf.Abs(fy + 0.15f) < 0.035f || Mathf.Abs(fy - 0.5f) < 0.035f);
                     // Inlay pixels are white regardless of which part they fall in.
-                    if (vert < 0.24f || pylL || pylR) col = Color.white;
+                    if (inlayDiamond < 0.24f || inlayLine || inlayBars) col = Color.white;
                     tex.SetPixel(x, y, col);
                 }
             }

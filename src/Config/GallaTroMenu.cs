@@ -270,11 +270,11 @@ namespace GallaTro.Config
                 // The per-iteration copy of i serves the same purpose as in the relics loop, and
                 // ShrineEnabledEntries must line up with Shrines in the same way.
                 int idx = i;
-                var r = GallaTroCatalog.Shrines[idx];
+                var shrine = GallaTroCatalog.Shrines[idx];
 
                 MenuHandler.CreateToggle(
                     GallaTroConfig.ShrineEnabledEntries[idx].Value,
-                    $"{r.Name} — {r.Description}",
+                    $"{shrine.Name} — {shrine.Description}",
                     sub,
                     val =>
                     {
@@ -283,7 +283,7 @@ namespace GallaTro.Config
                     },
                     26,
                     forceUpper: false,
-                    color: r.Color
+                    color: shrine.Color
                 );
             }
         }

@@ -495,8 +495,8 @@ namespace GallaTro.Core
         {
             if (blocker == null) return;
             PruneDict(_crates);
-            var bpos = (Vector2)blocker.transform.position;
-            int blocker_id = RoundsCompat.GetPlayerId(blocker);
+            var blockerPos = (Vector2)blocker.transform.position;
+            int blockerId = RoundsCompat.GetPlayerId(blocker);
             float slamDamage = GallaTroConfig.BaseCrateHp * 0.55f;
 
             // Targets are collected first and hit afterwards because applying damage can lead to
@@ -507,7 +507,7 @@ namespace GallaTro.Core
             {
                 var c = kv.Value;
                 if (c == null || c.IsBroken) continue;
-                if (Vector2.Distance(bpos, c.transform.position) <= 3.35f)
+                if (Vector2.Distance(blockerPos, c.transform.position) <= 3.35f)
                     toHit.Add(c);
             }
 
@@ -518,9 +518,9 @@ namespace GallaTro.Core
                 // damage and only the blocker's controlling client reports it, so a slam is never
                 // counted once per client.
                 VisualBurstEffects.SpawnShockwave(c.transform.position, new Color(1f, 0.9f, 0.45f), 0.3f, 2.4f, 0.22f);
-                if (RoundsCompat.IsHostOrOffline()) HostApplyCrateDamage(c.DropId, slamDamage, blocker_id, c.transform.position);
+                if (RoundsCompat.IsHostOrOffline()) HostApplyCrateDamage(c.DropId, slamDamage, blockerId, c.transform.position);
                 else if (RoundsCompat.IsLocalControl(blocker))
-                    ClientReportCrateHit(c.DropId, slamDamage, blocker_id, c.transform.position);
+                    ClientReportCrateHit(c.DropId, slamDamage, blockerId, c.transform.position);
             }
         }
 

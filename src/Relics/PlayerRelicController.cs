@@ -812,11 +812,11 @@ namespace GallaTro.Relics
                             {
                                 // Direction runs from the strike point to the victim; an enemy
                                 // standing exactly on the point is pushed up.
-                                Vector2 sknDir = ((Vector2)other.transform.position - (Vector2)targetPos).normalized;
-                                if (sknDir.sqrMagnitude < 0.01f) sknDir = Vector2.up;
+                                Vector2 strikeDir = ((Vector2)other.transform.position - (Vector2)targetPos).normalized;
+                                if (strikeDir.sqrMagnitude < 0.01f) strikeDir = Vector2.up;
                                 // The vector has length 24, and InterceptIncomingDamage reads a
                                 // vector's length as the damage amount.
-                                RoundsCompat.DealDamage(other.data.healthHandler, sknDir * 24.0f, other.transform.position, gameObject, _player);
+                                RoundsCompat.DealDamage(other.data.healthHandler, strikeDir * 24.0f, other.transform.position, gameObject, _player);
                                 if (other.data.stunHandler != null) other.data.stunHandler.AddStun(0.45f);
                             }
                         }
@@ -1218,12 +1218,12 @@ namespace GallaTro.Relics
                 {
                     // Each pulse deals 4.5 damage and heals 5.625 (4.5 × 1.25); at four pulses a
                     // second that is 18 damage and 22.5 healing.
-                    float tfhDmg = 4.5f;
+                    float drainDmg = 4.5f;
                     // The damage vector points from the enemy toward the player.
-                    Vector2 tfhDir = ((Vector2)transform.position - (Vector2)nearest.transform.position).normalized;
-                    RoundsCompat.DealDamage(nearest.data.healthHandler, tfhDir * tfhDmg, nearest.transform.position, this.gameObject, _player);
+                    Vector2 drainDir = ((Vector2)transform.position - (Vector2)nearest.transform.position).normalized;
+                    RoundsCompat.DealDamage(nearest.data.healthHandler, drainDir * drainDmg, nearest.transform.position, this.gameObject, _player);
                     if (_player.data != null && _player.data.healthHandler != null)
-                        _player.data.healthHandler.Heal(tfhDmg * 1.25f);
+                        _player.data.healthHandler.Heal(drainDmg * 1.25f);
                 }
             }
         }
