@@ -3,8 +3,8 @@
  * sampling a per-sound formula through BuildTone or by layering overlapping notes through
  * BuildArpeggio, as mono at 22050 Hz. The formulas mix sine partials, linear pitch sweeps, the Env
  * attack and release ramp, exponential decay and Hash noise, and every sample is clamped to [-1,
- * 1]. A sweep multiplies t by its mean frequency so far (the Lerp at half the fraction, or a third
- * of it for a squared one), so the pitch heard runs from the first frequency to the second.
+ * 1]. A sweep multiplies t by its mean frequency so far (Sweep, or a third of the fraction for a
+ * squared one), so the pitch heard runs from the first frequency to the second.
  * Play scales a clip by the configured SFX volume, skips near-silent requests, and creates on
  * first use one persistent 2D AudioSource that all clips share. Until EnsureBuilt has run the
  * clips are null, and Play returns without sound.
@@ -63,7 +63,7 @@ namespace GallaTro.Assets
                 // Env ramps in over 10 ms and out over the last 250 ms while the pitch sweeps
                 // linearly from 540 to 880 Hz; a partial at twice the frequency adds brightness.
                 float env = Env(t, dur, 0.010f, 0.25f);
-                float f = Mathf.Lerp(540f, 880f, t / (2f * dur));
+                float f = Sweep(540f, 880f, t, dur);
                 return (Mathf.Sin(2f * Mathf.PI * f * t) * 0.65f +
                         Mathf.Sin(4f * Mathf.PI * f * t) * 0.20f) * env * 0.55f;
             });
@@ -73,7 +73,7 @@ namespace GallaTro.Assets
             {
                 // Exponential decay: at 0.1 s the gain is e^-1.5, about 0.22.
                 float env = Mathf.Exp(-t * 15f);
-                float f = Mathf.Lerp(145f, 44f, t / (2f * dur));
+                float f = Sweep(145f, 44f, t, dur);
                 // t * SampleRate recovers the sample index, so Hash gives a per-sample value in
                 // [0, 1), remapped to [-1, 1) noise that decays about twice as fast as the thump.
                 float n = (Hash(t * SampleRate) * 2f - 1f) * Mathf.Exp(-t * 32f) * 0.45f;
@@ -97,7 +97,7 @@ namespace GallaTro.Assets
                 // Each layer has its own decay, and the whole sum also fades under the slower
                 // outer envelope.
                 float env = Mathf.Exp(-t * 9f);
-                float drop = Mathf.Sin(2f * Mathf.PI * Mathf.Lerp(190f, 52f, t / (2f * dur)) * t) * 0.6f;
+                float drop = Mathf.Sin(2f * Mathf.PI * Sweep(190f, 52f, t, dur) * t) * 0.6f;
                 float ring = Mathf.Sin(2f * Mathf.PI * 1180f * t) * Mathf.Exp(-t * 18f) * 0.35f;
                 float noise = (Hash(t * SampleRate) * 2f - 1f) * Mathf.Exp(-t * 14f) * 0.5f;
                 return (drop + ring + noise) * env * 0.8f;
@@ -154,7 +154,7 @@ namespace GallaTro.Assets
             SingularityPulse = BuildTone("SV_Singularity", 0.45f, (t, dur) =>
             {
                 float env = Env(t, dur, 0.03f, 0.32f);
-                float f = Mathf.Lerp(120f, 54f, t / (2f * dur));
+                float f = Sweep(120f, 54f, t, dur);
                 // The wobble scales the phase, not the amplitude, so the pitch throbs 16 times a
                 // second around the falling base.
                 float wobble = 1f + 0.3f * Mathf.Sin(2f * Mathf.PI * 16f * t);
@@ -174,7 +174,7 @@ namespace GallaTro.Assets
             {
                 // A single sine falling linearly from 980 to 260 Hz across the clip.
                 float env = Env(t, dur, 0.01f, 0.16f);
-                float f = Mathf.Lerp(980f, 260f, t / (2f * dur));
+                float f = Sweep(980f, 260f, t, dur);
                 return Mathf.Sin(2f * Mathf.PI * f * t) * env * 0.6f;
             });
 
@@ -184,7 +184,7 @@ namespace GallaTro.Assets
                 float env = Mathf.Exp(-t * 11f);
                 // Noise at full span mixed with a tone falling from 420 to 70 Hz.
                 float crack = (Hash(t * SampleRate) * 2f - 1f) * 0.7f;
-                float boom = Mathf.Sin(2f * Mathf.PI * Mathf.Lerp(420f, 70f, t / (2f * dur)) * t) * 0.55f;
+                float boom = Mathf.Sin(2f * Mathf.PI * Sweep(420f, 70f, t, dur) * t) * 0.55f;
                 return (crack + boom) * env * 0.75f;
             });
 
@@ -193,7 +193,7 @@ namespace GallaTro.Assets
             {
                 // Same decay as CrateHit, on a single sine falling from 1120 to 440 Hz.
                 float env = Mathf.Exp(-t * 28f);
-                float f = Mathf.Lerp(1120f, 440f, t / (2f * dur));
+                float f = Sweep(1120f, 440f, t, dur);
                 return Mathf.Sin(2f * Mathf.PI * f * t) * env * 0.45f;
             });
         }
@@ -288,6 +288,16 @@ namespace GallaTro.Assets
             AudioClip clip = AudioClip.Create(name, samples, 1, SampleRate, false);
             clip.SetData(data, 0);
             return clip;
+        }
+
+        /// <summary>
+        /// The frequency to multiply t by for a linear sweep from one frequency to another across
+        /// dur: the mean frequency so far, the Lerp at half the fraction, so the pitch heard at t
+        /// is the Lerp at the full fraction.
+        /// </summary>
+        private static float Sweep(float from, float to, float t, float dur)
+        {
+            return Mathf.Lerp(from, to, t / (2f * dur));
         }
 
         /// <summary>
